@@ -9,6 +9,24 @@ namespace BTSOU_Plus
 {
     public partial class BTSOU_Plus : Form
     {
+        private readonly UpdateManager updateManager = new UpdateManager();
+
+        public BTSOU_Plus()
+        {
+            InitializeComponent();
+            updateManager.OnStatusUpdate += status => toolStripStatusLabel_Status.Text = status;
+            // ApplyUpdateAsync fetches and checks again by itself, so the user is asked here only.
+            Shown += async (s, e) =>
+            {
+                if (await updateManager.FetchUpdateInfoAsync() && updateManager.CheckForUpdate() &&
+                    CustomMessageBox.Show($"发现新版本 {updateManager.Version}，是否更新？", "更新",
+                        MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                {
+                    await updateManager.ApplyUpdateAsync();
+                }
+            };
+        }
+
         public partial class Settings
         {
             public Dictionary<string, bool> ResourceEnabled { get; set; } = new Dictionary<string, bool>();
