@@ -22,7 +22,7 @@ namespace BTSOU_Plus.Tests
     /// </summary>
     internal static class Host
     {
-        public const string NdpKey = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full";
+        private const string NdpKey = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full";
         public static readonly ConcurrentQueue<string> UpdateInfo = new ConcurrentQueue<string>();
         public static readonly string ShellLog;
         private static readonly string bin;
@@ -134,12 +134,12 @@ namespace BTSOU_Plus.Tests
                     {
                         timer.Tick += (s, e) =>
                         {
-                            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && !done.Contains(f)).ToArray())
+                            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToArray())
                             {
                                 try
                                 {
                                     if (DateTime.Now > deadline) form.Close();
-                                    else if (onForm(form)) done.Add(form);
+                                    else if (!done.Contains(form) && onForm(form)) done.Add(form);
                                 }
                                 catch (Exception ex)
                                 {

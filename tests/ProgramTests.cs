@@ -10,7 +10,6 @@ namespace BTSOU_Plus.Tests
         [Fact]
         public void StartPassesBothChecksAndOpensTheMainWindow()
         {
-            Host.SetRelease(528040);
             string title = null, status = null;
             var dialogs = new List<string>();
             Host.RunMain(form =>
@@ -55,7 +54,7 @@ namespace BTSOU_Plus.Tests
             }
             finally
             {
-                Host.SetRelease(528040);
+                Host.SetRelease(528040); // as in stubs/registry
             }
             Assert.StartsWith(caption + ": " + text, seen[0]);
             if (browser)
@@ -74,7 +73,6 @@ namespace BTSOU_Plus.Tests
         public void MissingFileIsListedAndYesOffersTheDllErrorPage()
         {
             const string page = "https://www.updates.example/u/UpData/BTSOU_Plus/DllError.html";
-            Host.SetRelease(528040);
             Host.Browser(page);
             var dll = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "RoamingHelper.dll");
             var seen = new List<string>();

@@ -8,13 +8,11 @@ namespace BTSOU_Plus.Tests
     // No test may let ApplyUpdateAsync reach a newer version: under Mono it would replace the runtime.
     public class UpdateTests
     {
-        private const string UpdateInfo = "版本号={0}\r\n链接=http://updates.example/u/Updata/BTSOU_Plus/BTSOU_Plus.exe\r\n" +
-            "更新=http://updates.example/u/Updata/BTSOU_Plus/\r\nYamlAPI=http://updates.example/u/Updata/BTSOU_Plus/api.yaml\r\n";
+        private const string UpdateInfo = "版本号={0}\r\n链接=http://updates.example/u/Updata/BTSOU_Plus/BTSOU_Plus.exe\r\n";
 
         [Fact]
         public void MainWindowShowsTheFetchedVersionAndAsksOnce()
         {
-            Host.SetRelease(528040);
             // Served once: a Yes would find no update info and move nothing.
             Host.UpdateInfo.Enqueue(string.Format(UpdateInfo, "9.9.9"));
             var questions = new List<string>();
@@ -40,7 +38,7 @@ namespace BTSOU_Plus.Tests
         [InlineData("1.0.0", "当前已是最新版本")]
         public async System.Threading.Tasks.Task ApplyUpdateMovesNothingWithoutANewerVersion(string version, string last)
         {
-            Assert.Empty(Host.UpdateInfo);
+            Assert.Empty(Host.UpdateInfo); // nothing newer left over from another test
             if (version != null) Host.UpdateInfo.Enqueue(string.Format(UpdateInfo, version));
             var manager = new UpdateManager();
             var statuses = new List<string>();
