@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Windows.Forms;
 using Xunit;
 
 namespace BTSOU_Plus.Tests
@@ -41,16 +40,10 @@ namespace BTSOU_Plus.Tests
             const string page = "http://www.updates.example/u/UpData/BTSOU_Plus/4.8.html";
             Host.SetRelease(release);
             Host.Browser(browser ? page : null);
-            var seen = new List<string>();
+            List<string> seen;
             try
             {
-                Host.RunMain(form =>
-                {
-                    seen.Add(form.Text + ": " + (form is BTSOU_Plus ? "" : Ui.Message(form)));
-                    if (form.Text == caption) return Ui.Click(form, "是");
-                    form.Close();
-                    return true;
-                });
+                seen = RunMainAnsweringYes(caption);
             }
             finally
             {
@@ -75,17 +68,11 @@ namespace BTSOU_Plus.Tests
             const string page = "https://www.updates.example/u/UpData/BTSOU_Plus/DllError.html";
             Host.Browser(page);
             var dll = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "RoamingHelper.dll");
-            var seen = new List<string>();
+            List<string> seen;
             File.Move(dll, dll + ".away");
             try
             {
-                Host.RunMain(form =>
-                {
-                    seen.Add(form.Text + ": " + (form is BTSOU_Plus ? "" : Ui.Message(form)));
-                    if (form.Text == "文件缺失") return Ui.Click(form, "是");
-                    form.Close();
-                    return true;
-                });
+                seen = RunMainAnsweringYes("文件缺失");
             }
             finally
             {
@@ -93,6 +80,20 @@ namespace BTSOU_Plus.Tests
             }
             Assert.Equal(new[] { "文件缺失: 程序缺少以下必需的依赖文件：\n\nRoamingHelper.dll\n\n是否前往下载页面获取完整文件？" }, seen);
             Assert.Equal(page + "\n", Host.Opened());
+        }
+
+        /// <summary>Runs the program, answers Yes to the dialog titled caption and closes every other window.</summary>
+        private static List<string> RunMainAnsweringYes(string caption)
+        {
+            var seen = new List<string>();
+            Host.RunMain(form =>
+            {
+                seen.Add(form.Text + ": " + (form is BTSOU_Plus ? "" : Ui.Message(form)));
+                if (form.Text == caption) return Ui.Click(form, "是");
+                form.Close();
+                return true;
+            });
+            return seen;
         }
     }
 }
