@@ -24,7 +24,7 @@ namespace BTSOU_Plus.Tests
     {
         private const string NdpKey = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full";
         public static readonly ConcurrentQueue<string> UpdateInfo = new ConcurrentQueue<string>();
-        public static readonly string ShellLog;
+        private static readonly string ShellLog;
         private static readonly string bin;
 
         static Host()
