@@ -96,8 +96,14 @@ namespace BTSOU_Plus.Tests
         /// <summary>What the shell was handed; the page opens in a process of its own, so it is given 5 seconds.</summary>
         public static string Opened()
         {
-            for (var i = 0; i < 50 && !File.Exists(ShellLog); i++) Thread.Sleep(100);
-            return File.Exists(ShellLog) ? File.ReadAllText(ShellLog) : "";
+            var text = "";
+            // The log may exist before its line is written: wait for the whole line.
+            for (var i = 0; i < 50 && !text.EndsWith("\n"); i++)
+            {
+                Thread.Sleep(100);
+                text = File.Exists(ShellLog) ? File.ReadAllText(ShellLog) : "";
+            }
+            return text;
         }
 
         /// <summary>Runs Program.Main as the runtime would.</summary>
