@@ -113,6 +113,7 @@ namespace BTSOU_Plus
         /// Layout of the Windows OSVERSIONINFOW structure. Per the Windows API, the caller sets
         /// dwOSVersionInfoSize to the structure's size before passing it.
         /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct RTL_OSVERSIONINFOW
         {
             public int dwOSVersionInfoSize;

@@ -8,7 +8,7 @@ namespace BTSOU_Plus
 {
     public class UpdateManager
     {
-        private const string UpdateInfoUrl = "http://updates.example/u/Updata/BTSOU_Plus/UpData.txt";
+        private const string UpdateInfoUrl = "https://updates.example/u/Updata/BTSOU_Plus/UpData.txt";
         
         public string Version { get; private set; } = "";
         public string DownloadUrl { get; private set; } = "";
@@ -37,8 +37,8 @@ namespace BTSOU_Plus
                 UpdatePageUrl = MidStrEx(result, "更新=", "\r\n");
                 YamlApiUrl = MidStrEx(result, "YamlAPI=", "\r\n");
                 
-                // If MidStrEx didn't work, try line-by-line
-                if (string.IsNullOrEmpty(YamlApiUrl))
+                // If MidStrEx didn't work (no CRLF line ends, or no YamlAPI), try line-by-line
+                if (string.IsNullOrEmpty(YamlApiUrl) || !result.Contains("\r\n"))
                 {
                     var lines = result.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (var line in lines)

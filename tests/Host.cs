@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -17,8 +19,8 @@ namespace BTSOU_Plus.Tests
 {
     /// <summary>
     /// What the program meets in a test: a copy of stubs/registry as Mono's registry, a folder on PATH that
-    /// logs the pages the shell is handed, and a local listener as http_proxy that serves each queued UpData.txt once
-    /// and answers 404 to everything else.
+    /// logs the pages the shell is handed, and a local listener as http_proxy that serves each queued UpData.txt once,
+    /// over TLS as updates.example with a certificate that Mono's user store trusts, and answers 404 to everything else.
     /// </summary>
     internal static class Host
     {
@@ -26,6 +28,7 @@ namespace BTSOU_Plus.Tests
         public static readonly ConcurrentQueue<string> UpdateInfo = new ConcurrentQueue<string>();
         private static readonly string ShellLog;
         private static readonly string bin;
+        private static readonly X509Certificate2 certificate;
 
         static Host()
         {
@@ -43,18 +46,37 @@ namespace BTSOU_Plus.Tests
             ShellLog = Path.Combine(root, "shell.log");
             Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+            System.Diagnostics.Process.Start("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=updates.example " +
+                $"-addext subjectAltName=DNS:updates.example -keyout {root}/key.pem -out {root}/cert.pem").WaitForExit();
+            System.Diagnostics.Process.Start("openssl", "pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 " +
+                $"-passout pass: -inkey {root}/key.pem -in {root}/cert.pem -out {root}/cert.pfx").WaitForExit();
+            System.Diagnostics.Process.Start("cert-sync", $"--quiet --user {root}/cert.pem").WaitForExit();
+            certificate = new X509Certificate2(root + "/cert.pfx", "");
+
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
-            new Thread(() => { while (true) using (var client = listener.AcceptTcpClient()) Serve(client.GetStream()); }) { IsBackground = true }.Start();
+            new Thread(() => { while (true) using (var client = listener.AcceptTcpClient()) try { Serve(client.GetStream(), false); } catch (Exception) { } }) { IsBackground = true }.Start();
         }
 
-        private static void Serve(NetworkStream stream)
+        private static void Serve(Stream stream, bool tunnelled)
         {
             var reader = new StreamReader(stream, Encoding.ASCII);
             var requestLine = reader.ReadLine() ?? "";
             while (!string.IsNullOrEmpty(reader.ReadLine())) { }
-            var body = requestLine.Contains("/UpData.txt ") && UpdateInfo.TryDequeue(out var text) ? Encoding.UTF8.GetBytes(text) : null;
+            if (requestLine.StartsWith("CONNECT updates.example:443 "))
+            {
+                var established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                stream.Write(established, 0, established.Length);
+                using (var tls = new SslStream(stream))
+                {
+                    tls.AuthenticateAsServer(certificate);
+                    Serve(tls, true);
+                }
+                return;
+            }
+            var body = tunnelled && requestLine.Contains("/UpData.txt ") && UpdateInfo.TryDequeue(out var text) ? Encoding.UTF8.GetBytes(text) : null;
             var head = Encoding.ASCII.GetBytes((body == null ? "HTTP/1.1 404 Not Found" : "HTTP/1.1 200 OK") +
                 $"\r\nContent-Length: {body?.Length ?? 0}\r\nConnection: close\r\n\r\n");
             stream.Write(head, 0, head.Length);

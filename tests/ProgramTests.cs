@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace BTSOU_Plus.Tests
@@ -29,6 +31,13 @@ namespace BTSOU_Plus.Tests
             Assert.StartsWith("获取配置失败: ", status);
             Assert.Empty(dialogs);
             Assert.Equal("BTSOU_Plus", title);
+        }
+
+        [Fact]
+        public void OsVersionInfoHoldsItsServicePackTextAsWideCharacters()
+        {
+            var type = typeof(BTSOU_Plus).GetNestedType("RTL_OSVERSIONINFOW", BindingFlags.NonPublic);
+            Assert.Equal(5 * 4 + 128 * 2, Marshal.SizeOf(type)); // OSVERSIONINFOW's size, as dwOSVersionInfoSize takes it
         }
 
         [Theory]

@@ -33,6 +33,16 @@ namespace BTSOU_Plus.Tests
             Assert.Equal("获取配置成功 (版本: 9.9.9)", status);
         }
 
+        [Fact]
+        public async System.Threading.Tasks.Task LineFeedUpdateInfoIsReadLineByLine()
+        {
+            // YamlAPI is there, so only the line ends show that MidStrEx took the rest of the text.
+            Host.UpdateInfo.Enqueue(string.Format(UpdateInfo, "9.9.9").Replace("\r\n", "\n") + "YamlAPI=https://updates.example/api.yaml\n");
+            var manager = new UpdateManager();
+            Assert.True(await manager.FetchUpdateInfoAsync());
+            Assert.True(manager.CheckForUpdate());
+        }
+
         [Theory]
         [InlineData(null, "获取更新信息失败")]
         [InlineData("1.0.0", "当前已是最新版本")]
