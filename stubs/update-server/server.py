@@ -3,7 +3,7 @@
 
 Serves the files of this folder on 127.0.0.1 by the request's URL path, whatever the host, so that
 the program reaches it through http_proxy=http://127.0.0.1:PORT. An https request comes as CONNECT and
-is answered over TLS with the given certificate. Usage: python3 server.py [PORT [CERT KEY]]"""
+is answered over TLS with the given certificate. Usage: python3 server.py PORT CERT KEY"""
 import functools, http.server, os, ssl, sys, urllib.parse
 
 
@@ -22,9 +22,8 @@ class Handler(http.server.SimpleHTTPRequestHandler):
         self.close_connection = True
 
 
-port = int(sys.argv[1]) if len(sys.argv) > 1 else 8080
+port = int(sys.argv[1])
 tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-if len(sys.argv) > 3:
-    tls.load_cert_chain(sys.argv[2], sys.argv[3])
+tls.load_cert_chain(sys.argv[2], sys.argv[3])
 folder = os.path.dirname(os.path.abspath(__file__))
 http.server.ThreadingHTTPServer(("127.0.0.1", port), functools.partial(Handler, directory=folder)).serve_forever()
