@@ -326,7 +326,7 @@ namespace BTSOU_Plus
         private void AdjustSizeToContent()
         {
             // 设置最大标签宽度
-            int maxTextWidth = 560; // MaxFormWidth - 40
+            int maxTextWidth = MaxFormWidth - PaddingMargin * 2;
 
             // 限制标签最大宽度并自动调整大小
             label_Message.MaximumSize = new System.Drawing.Size(maxTextWidth, 0);
@@ -339,8 +339,8 @@ namespace BTSOU_Plus
             // 计算理想的标签高度
             using (var g = CreateGraphics())
             {
-                // Measuring against a 560 width limit wraps long text, so it grows in height
-                // rather than width. The 560 is MaxFormWidth less both 20-pixel margins.
+                // Measuring against the width limit wraps long text, so it grows in height
+                // rather than width.
                 SizeF idealSize = g.MeasureString(_message, label_Message.Font, maxTextWidth);
                 int idealTextHeight = (int)Math.Ceiling(idealSize.Height);
                 // Example: a measured width of 180 gives 180 + 40 = 220, which is raised to
