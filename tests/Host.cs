@@ -77,7 +77,9 @@ namespace BTSOU_Plus.Tests
                 return;
             }
             var body = tunnelled && requestLine.Contains("/UpData.txt ") && UpdateInfo.TryDequeue(out var text) ? Encoding.UTF8.GetBytes(text) : null;
-            var head = Encoding.ASCII.GetBytes((body == null ? "HTTP/1.1 404 Not Found" : "HTTP/1.1 200 OK") +
+            // HTTP/1.0, one request a connection: through a proxy Mono looks for close in Proxy-Connection, not in
+            // Connection, so after an HTTP/1.1 answer it could send the next request down this closed connection.
+            var head = Encoding.ASCII.GetBytes((body == null ? "HTTP/1.0 404 Not Found" : "HTTP/1.0 200 OK") +
                 $"\r\nContent-Length: {body?.Length ?? 0}\r\nConnection: close\r\n\r\n");
             stream.Write(head, 0, head.Length);
             if (body != null) stream.Write(body, 0, body.Length);
